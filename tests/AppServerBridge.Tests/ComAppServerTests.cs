@@ -62,6 +62,7 @@ namespace AppServerBridge.Tests
             otro.Set_Appserver("localhost:" + puerto, "KNmDaaumWCF");
             Assert.Equal(1, otro.ProgramLogin(new object[] { "ADMIN", "mala" }, out object datos, out string error));
             Assert.Equal("Usuario o clave incorrectos", error);
+            Assert.Empty((object[])datos);
         }
 
         [Fact]
