@@ -41,10 +41,10 @@ namespace AppServerBridge.Tests
             servidor.Detener();
         }
 
-        private object[] Registros(string proveedor, int cantidad = -1, string filtro = "")
+        private object[] Registros(string proveedor)
         {
             object parametros = new object[0];
-            return (object[])puente.AS_GetRecords(proveedor, cantidad, out int recsOut, 0, filtro, ref parametros, ref ownerData);
+            return (object[])puente.AS_GetRecords(proveedor, -1, out _, 0, "", ref parametros, ref ownerData);
         }
 
         private void Guardar(string proveedor, params object[] filas)
