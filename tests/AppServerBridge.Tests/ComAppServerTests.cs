@@ -193,7 +193,7 @@ namespace AppServerBridge.Tests
         }
 
         [Fact]
-        public void SesionPerdida_ReconectaEIngresaDeNuevo_SalvoBuscarFechaServidor()
+        public void SesionPerdida_ReconectaEIngresaDeNuevo_SalvoBuscarFechaServidor_YSinServidorFalla()
         {
             Guardar("T_SESION", "a");
             Reiniciar();
@@ -204,6 +204,10 @@ namespace AppServerBridge.Tests
             Reiniciar();
             Assert.Equal(0, puente.EjecutarSQL(new object[] { "SELECT * FROM T_SESION" }, out object filas, out string error));
             Assert.Equal(new object[] { "a", "b" }, filas);
+            servidor.Detener();
+            Assert.Throws<COMException>(() => Registros("T_SESION"));
+            Assert.Equal(1, puente.ProgramLogin(new object[] { "ADMIN", "clave" }, out object datos, out error));
+            Assert.NotEmpty(error);
         }
 
         [Fact]

@@ -378,13 +378,13 @@ namespace AppServerBridge
             {
                 p_data_out = (object)0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (System.TimeoutException e)
             {
                 p_data_out = (object)0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {
