@@ -211,8 +211,10 @@ namespace AppServerBridge.Tests
         }
 
         [Fact]
-        public void Dispose_CierraElCanal()
+        public void Dispose_CierraElCanal_AunSinServidor()
         {
+            servidor.Detener();
+            Assert.Throws<COMException>(() => puente.BuscarFechaServidor());
             puente.Dispose();
             Assert.Contains("ObjectDisposedException", Assert.Throws<COMException>(() => puente.GenerarRMT(new object[0])).Message);
         }

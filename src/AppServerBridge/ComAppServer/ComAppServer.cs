@@ -621,7 +621,16 @@ namespace AppServerBridge
                 if (((IClientChannel)this.com).State == CommunicationState.Faulted)
                     ((IClientChannel)this.com).Abort();
                 else
-                    ((IClientChannel)(this.com)).Close();
+                {
+                    try
+                    {
+                        ((IClientChannel)(this.com)).Close();
+                    }
+                    catch (System.ServiceModel.CommunicationException)
+                    {
+                        ((IClientChannel)this.com).Abort();
+                    }
+                }
             }
         }
         #endregion
