@@ -81,7 +81,7 @@ namespace AppServerBridge
     [ComVisible(true)]
     public class ComAppServer : IComAppServer, Midas.IAppServer, IDisposable
     {
-        private const string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private const string MensajeInactividad = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         IAppServerService com = null;
         private object g_data_in;
@@ -206,7 +206,7 @@ namespace AppServerBridge
             }
             catch (System.TimeoutException e)
             {
-                throw (new COMException(e.GetType().FullName + Message));
+                throw (new COMException(e.GetType().FullName + MensajeInactividad));
             }
             catch (Exception ex)
             {
@@ -236,7 +236,7 @@ namespace AppServerBridge
             }
             catch (System.TimeoutException e)
             {
-                throw (new COMException(e.GetType().FullName + Message));
+                throw (new COMException(e.GetType().FullName + MensajeInactividad));
             }
             catch (Exception ex)
             {
@@ -267,7 +267,7 @@ namespace AppServerBridge
             }
             catch (System.TimeoutException e)
             {
-                throw (new COMException(e.GetType().FullName + Message));
+                throw (new COMException(e.GetType().FullName + MensajeInactividad));
             }
             catch (Exception ex)
             {
@@ -307,7 +307,7 @@ namespace AppServerBridge
             }
             catch (System.TimeoutException e)
             {
-                throw (new COMException(e.GetType().FullName + Message));
+                throw (new COMException(e.GetType().FullName + MensajeInactividad));
             }
             catch (Exception ex)
             {
@@ -335,7 +335,7 @@ namespace AppServerBridge
             }
             catch (System.TimeoutException e)
             {
-                throw (new COMException(e.GetType().FullName + Message));
+                throw (new COMException(e.GetType().FullName + MensajeInactividad));
             }
             catch (Exception ex)
             {
@@ -419,11 +419,11 @@ namespace AppServerBridge
             }
             catch (System.ServiceModel.CommunicationException e)
             {
-                throw (new COMException(e.GetType().FullName + Message));
+                throw (new COMException(e.GetType().FullName + MensajeInactividad));
             }
             catch (System.TimeoutException e)
             {
-                throw (new COMException(e.GetType().FullName + Message));
+                throw (new COMException(e.GetType().FullName + MensajeInactividad));
             }
             catch (Exception ex)
             {
@@ -443,11 +443,11 @@ namespace AppServerBridge
             }
             catch (System.ServiceModel.CommunicationException e)
             {
-                throw (new COMException(e.GetType().FullName + "  " + Message));
+                throw (new COMException(e.GetType().FullName + "  " + MensajeInactividad));
             }
             catch (System.TimeoutException e)
             {
-                throw (new COMException(e.GetType().FullName + "  " + Message));
+                throw (new COMException(e.GetType().FullName + "  " + MensajeInactividad));
             }
             catch (Exception ex)
             {
@@ -467,11 +467,11 @@ namespace AppServerBridge
             }
             catch (System.ServiceModel.CommunicationException e)
             {
-                throw (new COMException(e.GetType().FullName + "  " + Message));
+                throw (new COMException(e.GetType().FullName + "  " + MensajeInactividad));
             }
             catch (System.TimeoutException e)
             {
-                throw (new COMException(e.GetType().FullName + "  " + Message));
+                throw (new COMException(e.GetType().FullName + "  " + MensajeInactividad));
             }
             catch (Exception ex)
             {
@@ -495,11 +495,11 @@ namespace AppServerBridge
             }
             catch (System.ServiceModel.CommunicationException e)
             {
-                throw (new COMException(e.GetType().FullName + "  " + Message));
+                throw (new COMException(e.GetType().FullName + "  " + MensajeInactividad));
             }
             catch (System.TimeoutException e)
             {
-                throw (new COMException(e.GetType().FullName + "  " + Message));
+                throw (new COMException(e.GetType().FullName + "  " + MensajeInactividad));
             }
             catch (Exception ex)
             {
@@ -521,11 +521,11 @@ namespace AppServerBridge
             }
             catch (System.ServiceModel.CommunicationException e)
             {
-                throw (new COMException(e.GetType().FullName + "  " + Message));
+                throw (new COMException(e.GetType().FullName + "  " + MensajeInactividad));
             }
             catch (System.TimeoutException e)
             {
-                throw (new COMException(e.GetType().FullName + "  " + Message));
+                throw (new COMException(e.GetType().FullName + "  " + MensajeInactividad));
             }
             catch (Exception ex)
             {
@@ -545,11 +545,11 @@ namespace AppServerBridge
             }
             catch (System.ServiceModel.CommunicationException e)
             {
-                throw (new COMException(e.GetType().FullName + "  " + Message));
+                throw (new COMException(e.GetType().FullName + "  " + MensajeInactividad));
             }
             catch (System.TimeoutException e)
             {
-                throw (new COMException(e.GetType().FullName + "  " + Message));
+                throw (new COMException(e.GetType().FullName + "  " + MensajeInactividad));
             }
             catch (Exception ex)
             {
