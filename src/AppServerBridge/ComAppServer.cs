@@ -88,13 +88,13 @@ namespace AppServerBridge
         private object g_data_out;
         private string g_Txterror;
 
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_endpoint;
 
         //Inicializa el servidor
         private void InicializaServer()
         {
-            this.Set_Appserver(this.g_valueA, this.g_valueB);
+            this.Set_Appserver(this.g_servidor, this.g_endpoint);
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -352,8 +352,8 @@ namespace AppServerBridge
         /// <param name="valueB">Nombre del endpoint del servicio ofrecido por el servidor de aplicaciones</param>
         public void Set_Appserver(string valueA, string valueB)
         {
-            this.g_valueA = valueA;
-            this.g_valueB = valueB;
+            this.g_servidor = valueA;
+            this.g_endpoint = valueB;
             com = new ServiceWrapper<AppServerBridge.ServiceReference.IAppServerService>(valueA, valueB).Channel;
         }
 

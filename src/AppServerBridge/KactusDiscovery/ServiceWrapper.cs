@@ -9,13 +9,13 @@ namespace KactusDiscovery
     public class ServiceWrapper<T>
     {
         /// <summary>
-        /// Prepara el canal hacia net.tcp://valueA/valueB
+        /// Prepara el canal hacia net.tcp://servidor/endpoint
         /// </summary>
-        /// <param name="valueA">Nombre de servidor de aplicaciones (servidor o servidor:puerto)</param>
-        /// <param name="valueB">Nombre del endpoint del servicio ofrecido por el servidor de aplicaciones</param>
-        public ServiceWrapper(string valueA, string valueB)
+        /// <param name="servidor">Nombre de servidor de aplicaciones (servidor o servidor:puerto)</param>
+        /// <param name="endpoint">Nombre del endpoint del servicio ofrecido por el servidor de aplicaciones</param>
+        public ServiceWrapper(string servidor, string endpoint)
         {
-            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + servidor + "/" + endpoint));
             this.Channel = factory.CreateChannel();
         }
 
