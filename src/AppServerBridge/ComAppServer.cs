@@ -367,7 +367,7 @@ namespace AppServerBridge
                 object[] pData_out;
 
                 int ret = com.ProgramLogin(pData_in, out pData_out, out p_txtError);
-                p_data_out = (object)pData_out;
+                p_data_out = pData_out;
                 return ret;
             }
             catch (System.ServiceModel.FaultException e)
@@ -376,13 +376,13 @@ namespace AppServerBridge
             }
             catch (System.ServiceModel.CommunicationException e)
             {
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = e.Message;
                 return 1;
             }
             catch (System.TimeoutException e)
             {
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = e.Message;
                 return 1;
             }
@@ -410,7 +410,7 @@ namespace AppServerBridge
             {
                 object[] pData_out;
                 int iRet = com.Generic(tpData_in, out pData_out);
-                pDataOUT = (object)pData_out;
+                pDataOUT = pData_out;
                 return iRet;
             }
             catch (System.ServiceModel.FaultException e)
@@ -487,7 +487,7 @@ namespace AppServerBridge
                 object[] pData_in = (object[])pArrPrograma;
                 object[] pData_out;
                 com.BuscarPathProgramaArreglo(pData_in, pStParams, pStTipUsua, pStCodUsua, out pData_out);
-                pDataOUT = (object)pData_out;
+                pDataOUT = pData_out;
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -566,7 +566,7 @@ namespace AppServerBridge
                 int ret = com.EjecutarSQL(pData_in, out pData_out, out pStError);
 
 
-                pDataOUT = (object)pData_out;
+                pDataOUT = pData_out;
                 return ret;
             }
 
@@ -583,7 +583,7 @@ namespace AppServerBridge
                 int ret = com.EjecutarSQL(pData_in, out pData_out, out pStError);
 
 
-                pDataOUT = (object)pData_out;
+                pDataOUT = pData_out;
                 return ret;
             }
             catch (System.TimeoutException)
@@ -595,7 +595,7 @@ namespace AppServerBridge
                 int ret = com.EjecutarSQL(pData_in, out pData_out, out pStError);
 
 
-                pDataOUT = (object)pData_out;
+                pDataOUT = pData_out;
                 return ret;
             }
             catch (Exception ex)
