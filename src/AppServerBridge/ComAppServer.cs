@@ -363,10 +363,9 @@ namespace AppServerBridge
             try
             {
                 g_data_in = p_data_in;
-                object[] pData_in = (object[])p_data_in;
                 object[] pData_out;
 
-                int ret = com.ProgramLogin(pData_in, out pData_out, out p_txtError);
+                int ret = com.ProgramLogin((object[])p_data_in, out pData_out, out p_txtError);
                 p_data_out = pData_out;
                 return ret;
             }
@@ -484,9 +483,8 @@ namespace AppServerBridge
             try
             {
 
-                object[] pData_in = (object[])pArrPrograma;
                 object[] pData_out;
-                com.BuscarPathProgramaArreglo(pData_in, pStParams, pStTipUsua, pStCodUsua, out pData_out);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pData_out);
                 pDataOUT = pData_out;
             }
             catch (System.ServiceModel.FaultException e)
@@ -511,9 +509,7 @@ namespace AppServerBridge
         {
             try
             {
-                object[] pData_in = (object[])pDataIN;
-                int iRet = com.GenerarRMT(pData_in);
-                return iRet;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -536,8 +532,7 @@ namespace AppServerBridge
         {
             try
             {
-                object[] pData_in = (object[])pDataIN;
-                com.AsignaEmpresa(pData_in);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -560,10 +555,9 @@ namespace AppServerBridge
         {
             try
             {
-                object[] pData_in = (object[])pDataIN;
                 object[] pData_out;
 
-                int ret = com.EjecutarSQL(pData_in, out pData_out, out pStError);
+                int ret = com.EjecutarSQL((object[])pDataIN, out pData_out, out pStError);
 
 
                 pDataOUT = pData_out;
@@ -577,10 +571,9 @@ namespace AppServerBridge
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                object[] pData_in = (object[])pDataIN;
                 object[] pData_out;
 
-                int ret = com.EjecutarSQL(pData_in, out pData_out, out pStError);
+                int ret = com.EjecutarSQL((object[])pDataIN, out pData_out, out pStError);
 
 
                 pDataOUT = pData_out;
@@ -589,10 +582,9 @@ namespace AppServerBridge
             catch (System.TimeoutException)
             {
                 InicializaServer();
-                object[] pData_in = (object[])pDataIN;
                 object[] pData_out;
 
-                int ret = com.EjecutarSQL(pData_in, out pData_out, out pStError);
+                int ret = com.EjecutarSQL((object[])pDataIN, out pData_out, out pStError);
 
 
                 pDataOUT = pData_out;
