@@ -150,7 +150,7 @@ namespace AppServerBridge
         {
             if (CommandText == null) CommandText = "";
             if (Params is System.DBNull) Params = "";
-            object[] oParams = (Params is object[]) && (!(Params is System.DBNull)) ? (object[])Params : new object[] { Params };
+            object[] oParams = (Params is object[]) ? (object[])Params : new object[] { Params };
 
             try
             {
