@@ -154,9 +154,9 @@ namespace AppServerBridge
 
             try
             {
-                object t = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
+                object registros = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
                 Params = "";
-                return t;
+                return registros;
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -165,16 +165,16 @@ namespace AppServerBridge
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                object t = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
+                object registros = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
                 Params = "";
-                return t;
+                return registros;
             }
             catch (System.TimeoutException)
             {
                 InicializaServer();
-                object t = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
+                object registros = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
                 Params = "";
-                return t;
+                return registros;
             }
             catch (Exception ex)
             {
